@@ -612,16 +612,16 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
             if (node is not JsonObject jobObj) continue;
 
             var request2 = new SilentPrintJobRequest(
-                jobId: jobObj["jobId"]?.ToString() ?? $"job-{Guid.NewGuid():N}",
-                jobTitle: jobObj["jobTitle"]?.ToString() ?? "مستند DalvaRa",
-                printerName: jobObj["printerName"]?.ToString(),
-                copies: jobObj["copies"]?.GetValue<int>() ?? 1,
-                pageSize: jobObj["pageSize"]?.ToString() ?? "A4",
-                orientation: jobObj["orientation"]?.ToString() ?? "portrait",
-                customWidthMm: jobObj["customWidthMm"]?.GetValue<double>(),
-                customHeightMm: jobObj["customHeightMm"]?.GetValue<double>(),
-                html: jobObj["html"]?.ToString() ?? "",
-                css: jobObj["css"]?.ToString() ?? "");
+                JobId: jobObj["jobId"]?.ToString() ?? $"job-{Guid.NewGuid():N}",
+                JobTitle: jobObj["jobTitle"]?.ToString() ?? "مستند DalvaRa",
+                PrinterName: jobObj["printerName"]?.ToString(),
+                Copies: jobObj["copies"]?.GetValue<int>() ?? 1,
+                PageSize: jobObj["pageSize"]?.ToString() ?? "A4",
+                Orientation: jobObj["orientation"]?.ToString() ?? "portrait",
+                CustomWidthMm: jobObj["customWidthMm"]?.GetValue<double>(),
+                CustomHeightMm: jobObj["customHeightMm"]?.GetValue<double>(),
+                Html: jobObj["html"]?.ToString() ?? "",
+                Css: jobObj["css"]?.ToString() ?? "");
 
             var outcome = await printService.PrintJobSilentlyAsync(request2, ct);
             outcomes.Add(outcome);

@@ -1002,10 +1002,10 @@ public sealed class BridgeMainForm : Form
                 var statusJson = await statusResponse.Content.ReadAsStringAsync();
                 var statusObj = JsonNode.Parse(statusJson)?.AsObject();
 
-                // The data folder is derived from the directory of localConfigPath. A missing path
+                // The data folder is derived from the directory of configFilePath. A missing path
                 // leaves it empty, and OpenDataFolder then falls back to the application
                 // directory.
-                string appDataFolder = Path.GetDirectoryName(statusObj?["localConfigPath"]?.ToString() ?? "") ?? "";
+                string appDataFolder = Path.GetDirectoryName(statusObj?["configFilePath"]?.ToString() ?? "") ?? "";
                 _cachedAppDataFolder = appDataFolder;
 
                 string defaultPrinter = statusObj?["defaultPrinter"]?.ToString() ?? "غير محدد";
@@ -1053,7 +1053,7 @@ public sealed class BridgeMainForm : Form
                     var peJson = await pendingResponse.Content.ReadAsStringAsync();
                     var peObj = JsonNode.Parse(peJson)?.AsObject();
                     failedArr = peObj?["failedJobs"] as JsonArray ?? new JsonArray();
-                    spoolerArr = peObj?["spoolerJobs"] as JsonArray ?? new JsonArray();
+                    spoolerArr = peObj?["windowsSpoolerPending"] as JsonArray ?? new JsonArray();
                 }
 
                 // Fetch recent jobs
@@ -1383,9 +1383,9 @@ public sealed class BridgeMainForm : Form
                 {
                     var bodyJson = await response.Content.ReadAsStringAsync();
                     var resObj = JsonNode.Parse(bodyJson)?.AsObject();
-                    // Success is judged only by acceptedBySpooler=true in the body. A missing or
-                    // false value counts as failure.
-                    bool success = resObj?["acceptedBySpooler"]?.GetValue<bool>() == true;
+                    // Success is judged only by outcome.acceptedBySpooler=true in the body. A missing
+                    // or false value counts as failure.
+                    bool success = resObj?["outcome"]?["acceptedBySpooler"]?.GetValue<bool>() == true;
                     string msg = resObj?["message"]?.ToString() ?? (success ? "تم إرسال المستند إلى الطابعة بنجاح ✓" : "تعذّر إرسال المستند إلى الطابعة.");
 
                     // Refreshes before showing the result, so the grids behind the dialog already
@@ -1442,7 +1442,7 @@ public sealed class BridgeMainForm : Form
                 {
                     var bodyJson = await response.Content.ReadAsStringAsync();
                     var resObj = JsonNode.Parse(bodyJson)?.AsObject();
-                    if (resObj?["acceptedBySpooler"]?.GetValue<bool>() == true)
+                    if (resObj?["outcome"]?["acceptedBySpooler"]?.GetValue<bool>() == true)
                     {
                         successCount++;
                     }

@@ -1,0 +1,44 @@
+namespace DalvaRa.Bridge;
+
+/// <summary>
+/// سياق تشغيل واجهة سطح المكتب: يفتح لوحة المتابعة مع أيقونتها بجانب الساعة، وينهي خيط الواجهة عند الخروج الفعلي.
+/// </summary>
+public sealed class BridgeTrayApplicationContext : ApplicationContext
+{
+    private readonly BridgeMainForm _form;
+
+    public BridgeTrayApplicationContext(
+        string serviceBaseUrl,
+        bool startMinimized,
+        Func<Task> startBridgeHost,
+        Func<Task> startBridgeHostIfNeeded,
+        Func<bool> isServiceHostRunning,
+        EventWaitHandle showWindowSignal)
+    {
+        // startBridgeHost is the host's stop function: the form calls it when the user exits.
+        _form = new BridgeMainForm(
+            serviceBaseUrl,
+            startMinimized,
+            stopInProcessHostCallback: startBridgeHost,
+            restartInProcessHostCallback: startBridgeHostIfNeeded,
+            isHostingInProcessCallback: isServiceHostRunning,
+            showWindowSignal: showWindowSignal,
+            onRealExit: ExitThread);
+
+        // The form is not the MainForm, so Application.Run does not show it when starting in the tray.
+        if (!startMinimized)
+        {
+            _form.Show();
+        }
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _form.Dispose();
+        }
+
+        base.Dispose(disposing);
+    }
+}
