@@ -19,6 +19,9 @@ using System.Windows.Forms;
 using DalvaRa.Bridge;
 using DalvaRa.Bridge.Services;
 
+// The messages printed below are Arabic; as UTF-8 they survive whatever code page the console has.
+Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false)) { AutoFlush = true });
+
 if (args.Any(a => string.Equals(a, "--install-service", StringComparison.OrdinalIgnoreCase)))
 {
     var (ok, message) = await WindowsServiceManager.InstallAndStartServiceAsync();

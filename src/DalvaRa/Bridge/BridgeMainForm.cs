@@ -137,10 +137,15 @@ public sealed class BridgeMainForm : Form
             _tabs.SelectedIndex = i;
             this.PerformLayout();
             this.Refresh();
-            // Let the newly selected tab paint before DrawToBitmap captures it.
+            // Let the newly selected tab paint before it is captured.
             Application.DoEvents();
             using var bmp = new Bitmap(this.Width, this.Height);
-            this.DrawToBitmap(bmp, new Rectangle(0, 0, this.Width, this.Height));
+            // Copied from the screen: DrawToBitmap depends on WM_PRINT drawing the child windows,
+            // which not every Win32 implementation does, and then captures only the background.
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.CopyFromScreen(this.Location, Point.Empty, this.Size);
+            }
             bmp.Save(Path.Combine(outputFolder, $"tab_{i + 1}.png"), System.Drawing.Imaging.ImageFormat.Png);
         }
         // Bypass the hide-to-tray handling in OnFormClosing so Close() really closes.

@@ -38,9 +38,12 @@ public static class WindowsServiceManager
 
             if (!IsServiceInstalled())
             {
+                // "interact" keeps the service on the interactive window station, so the tray it
+                // starts for the user can show its window and icon.
                 var (exitCode, output) = await RunScAsync(
                     "create", ServiceName,
                     "binPath=", $"\"{ExecutablePath}\" --service",
+                    "type=", "own", "type=", "interact",
                     "start=", "auto",
                     "DisplayName=", "DalvaRa Bridge");
                 if (exitCode != 0)

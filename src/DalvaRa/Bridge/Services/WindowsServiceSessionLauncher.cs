@@ -80,10 +80,12 @@ public static class WindowsServiceSessionLauncher
         {
             CreateEnvironmentBlock(out environment, userToken, false);
             var exePath = WindowsServiceManager.ExecutablePath;
+            // An empty desktop name lets the system connect the process to the interactive window
+            // station and desktop of the user's session.
             var startupInfo = new StartupInfo
             {
                 cb = Marshal.SizeOf<StartupInfo>(),
-                lpDesktop = @"winsta0\default"
+                lpDesktop = ""
             };
 
             if (!CreateProcessAsUser(userToken, exePath, $"\"{exePath}\" --autostart", IntPtr.Zero, IntPtr.Zero, false,
