@@ -130,7 +130,14 @@ public sealed class BridgeMainForm : Form
             Application.DoEvents();
             System.Threading.Thread.Sleep(40);
         }
-        RefreshDashboardSnapshotAsync().GetAwaiter().GetResult();
+        // This refresh also resumes on the UI thread, so it is pumped to its end the same way;
+        // blocking on it would leave its continuations waiting behind the blocked thread.
+        var refresh = RefreshDashboardSnapshotAsync();
+        while (!refresh.IsCompleted)
+        {
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(40);
+        }
 
         for (int i = 0; i < _tabs.TabPages.Count; i++)
         {
