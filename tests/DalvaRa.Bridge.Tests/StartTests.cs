@@ -41,6 +41,7 @@ public sealed class StartTests
     {
         var flagFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalvaRa.Bridge", ".autostart_initialized");
+        Directory.CreateDirectory(Path.GetDirectoryName(flagFile)!);
         File.Delete(flagFile);
         DeleteRunEntry();
 
@@ -100,6 +101,7 @@ public sealed class StartTests
     {
         var exitFlag = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalvaRa.Bridge", "tray-exited.flag");
+        Directory.CreateDirectory(Path.GetDirectoryName(exitFlag)!);
         File.Delete(exitFlag);
         try
         {
