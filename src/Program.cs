@@ -50,6 +50,10 @@ if (screenshotIndex >= 0 && screenshotIndex + 1 < args.Length)
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        // Outside Application.Run each DoEvents removes the WinForms synchronization context, and the
+        // form's awaits would then resume on pool threads; installed by hand, it stays on this thread.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var shotForm = new BridgeMainForm(shotUrl, false, null, null, null, null, null);
         shotForm.ExportPreviewScreenshots(outDir);
     });
