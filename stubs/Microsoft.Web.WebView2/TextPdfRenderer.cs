@@ -20,7 +20,8 @@ internal static class TextPdfRenderer
             throw new ArgumentException("The page size must be positive.");
         }
 
-        return WritePdf(DrawPages(text, (int)Math.Round(widthIn * Dpi), (int)Math.Round(heightIn * Dpi)), widthIn * 72, heightIn * 72);
+        var (widthPx, heightPx) = ((int)Math.Round(widthIn * Dpi), (int)Math.Round(heightIn * Dpi));
+        return WritePdf(DrawPages(text, widthPx, heightPx), widthPx, heightPx, widthIn * 72, heightIn * 72);
     }
 
     /// <summary>
@@ -67,7 +68,7 @@ internal static class TextPdfRenderer
         return pages;
     }
 
-    private static byte[] WritePdf(List<byte[]> pageImages, double widthPt, double heightPt)
+    private static byte[] WritePdf(List<byte[]> pageImages, int widthPx, int heightPx, double widthPt, double heightPt)
     {
         using var pdf = new MemoryStream();
         var offsets = new List<long>();
@@ -90,7 +91,6 @@ internal static class TextPdfRenderer
         foreach (var jpeg in pageImages)
         {
             var pageId = offsets.Count + 1;
-            using var image = Image.FromStream(new MemoryStream(jpeg));
             var content = $"q {N(widthPt)} 0 0 {N(heightPt)} 0 0 cm /Im0 Do Q\n";
 
             BeginObject();
@@ -99,7 +99,7 @@ internal static class TextPdfRenderer
             BeginObject();
             Write($"<< /Length {content.Length} >>\nstream\n{content}endstream\nendobj\n");
             BeginObject();
-            Write($"<< /Type /XObject /Subtype /Image /Width {image.Width} /Height {image.Height} /ColorSpace /DeviceRGB " +
+            Write($"<< /Type /XObject /Subtype /Image /Width {widthPx} /Height {heightPx} /ColorSpace /DeviceRGB " +
                   $"/BitsPerComponent 8 /Filter /DCTDecode /Length {jpeg.Length} >>\nstream\n");
             pdf.Write(jpeg);
             Write("\nendstream\nendobj\n");

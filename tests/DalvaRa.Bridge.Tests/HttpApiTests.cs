@@ -100,24 +100,15 @@ public sealed class HttpApiTests(BridgeFixture fixture) : IClassFixture<BridgeFi
     }
 
     [Theory]
-    [InlineData("", "بيانات إعدادات التوزيع فارغة.")]
-    [InlineData("{not json", "صيغة JSON غير صالحة.")]
-    [InlineData("null", "تعذر قراءة كائن إعدادات التوزيع.")]
-    public async Task RoutingConfig_AnswersEachBadBodyWithItsError(string body, string message)
+    [InlineData("/api/bridge/routing-config", "", "بيانات إعدادات التوزيع فارغة.")]
+    [InlineData("/api/bridge/routing-config", "{not json", "صيغة JSON غير صالحة.")]
+    [InlineData("/api/bridge/routing-config", "null", "تعذر قراءة كائن إعدادات التوزيع.")]
+    [InlineData("/api/bridge/print-batch", "{not json", "بيانات دفعة الطباعة غير صالحة.")]
+    [InlineData("/api/bridge/print-batch", """{"jobs":[]}""", "لا توجد مهام طباعة ضمن الطلب.")]
+    [InlineData("/api/bridge/print-batch", "{}", "لا توجد مهام طباعة ضمن الطلب.")]
+    public async Task BadBodies_AreAnsweredWithTheirErrors(string path, string body, string message)
     {
-        var (status, answer) = await Bridge.PostAsync("/api/bridge/routing-config", body);
-
-        Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Equal(message, (string?)answer!["message"]);
-    }
-
-    [Theory]
-    [InlineData("{not json", "بيانات دفعة الطباعة غير صالحة.")]
-    [InlineData("""{"jobs":[]}""", "لا توجد مهام طباعة ضمن الطلب.")]
-    [InlineData("{}", "لا توجد مهام طباعة ضمن الطلب.")]
-    public async Task PrintBatch_AnswersEachBadBodyWithItsError(string body, string message)
-    {
-        var (status, answer) = await Bridge.PostAsync("/api/bridge/print-batch", body);
+        var (status, answer) = await Bridge.PostAsync(path, body);
 
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Equal(message, (string?)answer!["message"]);

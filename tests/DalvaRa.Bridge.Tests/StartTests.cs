@@ -24,6 +24,15 @@ public sealed class StartTests
         runKey.DeleteValue("DalvaRa.Bridge", throwOnMissingValue: false);
     }
 
+    /// <summary>
+    /// Removes a flag file of the program's, making its folder first as a new Wine prefix lacks it.
+    /// </summary>
+    private static void DeleteFlag(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Delete(path);
+    }
+
     private static void EndEveryCopy()
     {
         foreach (var process in Process.GetProcessesByName("DalvaRa.Bridge"))
@@ -41,8 +50,7 @@ public sealed class StartTests
     {
         var flagFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalvaRa.Bridge", ".autostart_initialized");
-        Directory.CreateDirectory(Path.GetDirectoryName(flagFile)!);
-        File.Delete(flagFile);
+        DeleteFlag(flagFile);
         DeleteRunEntry();
 
         using (await BridgeProcess.StartHeadlessAsync())
@@ -101,8 +109,7 @@ public sealed class StartTests
     {
         var exitFlag = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalvaRa.Bridge", "tray-exited.flag");
-        Directory.CreateDirectory(Path.GetDirectoryName(exitFlag)!);
-        File.Delete(exitFlag);
+        DeleteFlag(exitFlag);
         try
         {
             var (installCode, installMessage) = await BridgeProcess.RunAsync("--install-service");
