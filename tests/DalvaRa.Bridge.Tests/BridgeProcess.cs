@@ -54,17 +54,12 @@ public sealed class BridgeProcess : IDisposable
 
     public static Process Start(params string[] args)
     {
-        var startInfo = new ProcessStartInfo(ExePath)
+        var startInfo = new ProcessStartInfo(ExePath, args)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
-        foreach (var arg in args)
-        {
-            startInfo.ArgumentList.Add(arg);
-        }
-
         var process = Process.Start(startInfo)!;
         // Logs are drained so a full pipe never blocks the program.
         process.OutputDataReceived += (_, _) => { };
@@ -79,12 +74,7 @@ public sealed class BridgeProcess : IDisposable
     /// </summary>
     public static async Task<(int ExitCode, string Output)> RunAsync(params string[] args)
     {
-        var startInfo = new ProcessStartInfo(ExePath) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-        foreach (var arg in args)
-        {
-            startInfo.ArgumentList.Add(arg);
-        }
-
+        var startInfo = new ProcessStartInfo(ExePath, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
         using var process = Process.Start(startInfo)!;
         var output = process.StandardOutput.ReadToEndAsync();
         using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
