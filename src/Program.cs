@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -205,7 +206,7 @@ async Task StopServiceHost()
 
 async Task TryStartInProcessServiceAsync()
 {
-    var healthy = await IsBridgeHealthyAsync("");
+    var healthy = await IsBridgeHealthyAsync("http://127.0.0.1:9156");
     if (healthy)
     {
         return;
@@ -231,6 +232,12 @@ async Task TryStartInProcessServiceAsync()
     }
     catch
     {
+        // A host that failed to start still holds its services, such as the print renderer's thread.
+        if (inProcessHost is not null)
+        {
+            await inProcessHost.DisposeAsync();
+        }
+
         inProcessHost = null;
     }
     finally
@@ -381,7 +388,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
                   <td style='font-weight:700;'>{WebUtility.HtmlEncode(j.JobTitle)}</td>
                   <td><code>{WebUtility.HtmlEncode(j.TargetPrinter)}</code></td>
                   <td style='color:#fca5a5;'>❌ {WebUtility.HtmlEncode(j.Error ?? j.SpoolerStatus)}</td>
-                  <td><button onclick=""retryJob('{WebUtility.HtmlEncode(j.JobId)}')"" class='btn-retry'>🔄 تكرار العملية</button></td>
+                  <td><button onclick=""retryJob('{WebUtility.HtmlEncode(JavaScriptEncoder.Default.Encode(j.JobId))}')"" class='btn-retry'>🔄 تكرار العملية</button></td>
                 </tr>")) + string.Join("", pendingSpooler.Select(s => $@"
                 <tr style='background:rgba(245,158,11,0.12);'>
                   <td>{WebUtility.HtmlEncode(s.SubmittedAtLocal)}</td>
@@ -400,7 +407,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
                   <td><code>{WebUtility.HtmlEncode(j.TargetPrinter)}</code></td>
                   <td style='text-align:center;'>{j.AttemptCount}</td>
                   <td style='color:{(j.AcceptedBySpooler ? "#34d399" : "#f87171")};font-weight:700;'>{WebUtility.HtmlEncode(j.AcceptedBySpooler ? "تم الإرسال للطابعة ✓" : (j.Error ?? "لم تكتمل"))}</td>
-                  <td><button onclick=""retryJob('{WebUtility.HtmlEncode(j.JobId)}')"" class='btn-retry'>🔄 إعادة طباعة</button></td>
+                  <td><button onclick=""retryJob('{WebUtility.HtmlEncode(JavaScriptEncoder.Default.Encode(j.JobId))}')"" class='btn-retry'>🔄 إعادة طباعة</button></td>
                 </tr>"));
 
         var html = $@"<!DOCTYPE html>
@@ -699,7 +706,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
         return Results.Ok(new
         {
             status = outcome.AcceptedBySpooler ? "success" : "error",
-            found = outcome.AcceptedBySpooler,
+            found = true,
             message = outcome.AcceptedBySpooler
                 ? $"تمت إعادة إرسال «{outcome.JobTitle}» إلى الطابعة ({outcome.PrinterName}) بنجاح ✓"
                 : $"تعذّر إرسال المستند مجدداً: " + (outcome.Error ?? outcome.SpoolerStatus),

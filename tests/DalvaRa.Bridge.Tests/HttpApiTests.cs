@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace DalvaRa.Bridge.Tests;
 
@@ -17,15 +18,20 @@ public sealed class HttpApiTests(BridgeFixture fixture) : IClassFixture<BridgeFi
     public async Task StatusPage_ListsFailedJobsWithRetryButtonsRecentJobsAndPrinters()
     {
         await ClearAsync();
-        await Bridge.PrintAsync(FailingJob("page-1"));
+        await Bridge.PrintAsync(FailingJob("page-1"), FailingJob("O'Brien-2"));
 
         using var client = new HttpClient();
         using var response = await client.GetAsync(Bridge.BaseUrl + "/");
         var html = await response.Content.ReadAsStringAsync();
 
         Assert.Equal("text/html", response.Content.Headers.ContentType?.MediaType);
-        Assert.Contains("العمليات المعلقة والمتعثرة (1)", html);
-        Assert.Contains("retryJob('page-1')", html);
+        Assert.Contains("العمليات المعلقة والمتعثرة (2)", html);
+        // The browser decodes each onclick attribute first; the script left must pass the job's own
+        // id, once in the pending list and once in the last jobs.
+        var retriedIds = Regex.Matches(html, @"onclick=""([^""]*)""")
+            .Select(m => Regex.Match(WebUtility.HtmlDecode(m.Groups[1].Value), @"^retryJob\('((?:[^'\\]|\\.)*)'\)$"))
+            .Select(m => Regex.Unescape(m.Groups[1].Value));
+        Assert.Equal(["O'Brien-2", "page-1", "O'Brien-2", "page-1"], retriedIds);
         Assert.Contains("مستند page-1", html);
         Assert.Contains("Thermal80", html);
         Assert.Contains("Microsoft_Print_to_PDF", html);

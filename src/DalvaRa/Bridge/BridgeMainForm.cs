@@ -1471,6 +1471,16 @@ public sealed class BridgeMainForm : Form
                 MessageBoxButtons.OK,
                 successCount == jobIds.Count ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
         }
+        catch
+        {
+            // An unreachable bridge, a timeout or a body that is not JSON would otherwise escape
+            // the async click handler.
+            ShowUserMessage(
+                "تعذّر إرسال المستندات إلى الطابعة حالياً. يرجى التأكد من توصيل الطابعة والمحاولة مرة أخرى.",
+                "تنبيه الطباعة",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+        }
         finally
         {
             this.Cursor = Cursors.Default;

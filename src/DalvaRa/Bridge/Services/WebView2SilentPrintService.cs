@@ -96,6 +96,15 @@ public sealed class WebView2SilentPrintService : IDisposable
                 _hiddenForm.Show();
                 _hiddenForm.Hide();
 
+                // A Dispose that ran before the form had its handle could not reach this thread,
+                // as happens when a host fails to start right after building this service.
+                if (_disposed)
+                {
+                    _webView.Dispose();
+                    _hiddenForm.Close();
+                    return;
+                }
+
                 // Runs a message loop with no main form, so the loop keeps going after Hide. The
                 // awaits in Shown, RunOnStaAsync and Dispose all rely on this loop through
                 // BeginInvoke.
@@ -186,9 +195,14 @@ public sealed class WebView2SilentPrintService : IDisposable
                 await navTcs.Task.WaitAsync(TimeSpan.FromSeconds(10), ct);
 
                 // انتظار تحميل وتفعيل محرك الخطوط داخل WebView2.
-                await core.ExecuteScriptAsync(
-                    "document.fonts && document.fonts.ready ? document.fonts.ready.then(() => true) : true;"
-                );
+                // ExecuteScriptAsync does not wait for a promise that the script returns, so the font
+                // set's status is read until it is no longer loading.
+                while (await core.ExecuteScriptAsync(
+                    "document.fonts ? document.fonts.status : 'loaded';"
+                ) == "\"loading\"")
+                {
+                    await Task.Delay(50, ct);
+                }
 
                 await Task.Delay(60, ct);
 

@@ -56,7 +56,8 @@ public static class WindowsSpoolerInspector
             {
                 // Reading the default queue can throw when no default is set. A null name means no
                 // entry is marked IsDefault.
-                detectedDefaultName = localServer.DefaultPrintQueue?.FullName;
+                using var defaultQueue = localServer.DefaultPrintQueue;
+                detectedDefaultName = defaultQueue?.FullName;
             }
             catch
             {
