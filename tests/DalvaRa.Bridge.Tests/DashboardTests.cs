@@ -90,7 +90,7 @@ public sealed class DashboardTests
     [Fact]
     public async Task RetryAll_WarnsWhenTheBridgeAnswersWithAnErrorPage()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 9156);
+        var listener = new TcpListener(IPAddress.Loopback, new Uri(BridgeProcess.DefaultUrl).Port);
         listener.Start();
         _ = ServeAsync(listener);
         using var tray = BridgeProcess.Start();
