@@ -257,7 +257,7 @@ var uiThread = new Thread(() =>
     using var context = new BridgeTrayApplicationContext(
         serviceBaseUrl: "http://127.0.0.1:9156",
         isAutoStartMinimized,
-        startBridgeHost: StopServiceHost,
+        stopBridgeHost: StopServiceHost,
         startBridgeHostIfNeeded: TryStartInProcessServiceAsync,
         isServiceHostRunning: () => inProcessHost is not null,
         showWindowSignal: showWindowSignal);

@@ -10,16 +10,15 @@ public sealed class BridgeTrayApplicationContext : ApplicationContext
     public BridgeTrayApplicationContext(
         string serviceBaseUrl,
         bool startMinimized,
-        Func<Task> startBridgeHost,
+        Func<Task> stopBridgeHost,
         Func<Task> startBridgeHostIfNeeded,
         Func<bool> isServiceHostRunning,
         EventWaitHandle showWindowSignal)
     {
-        // startBridgeHost is the host's stop function: the form calls it when the user exits.
         _form = new BridgeMainForm(
             serviceBaseUrl,
             startMinimized,
-            stopInProcessHostCallback: startBridgeHost,
+            stopInProcessHostCallback: stopBridgeHost,
             restartInProcessHostCallback: startBridgeHostIfNeeded,
             isHostingInProcessCallback: isServiceHostRunning,
             showWindowSignal: showWindowSignal,
