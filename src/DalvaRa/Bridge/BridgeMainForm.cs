@@ -350,54 +350,54 @@ public sealed class BridgeMainForm : Form
         }
 
         // 1. Pending / Failed Card
-        var pair1 = CreateKpiCard(
+        var pendingKpi = CreateKpiCard(
             "العمليات المعلقة أو المتعثرة",
             "0 — لا توجد مشاكل ✓",
             "جميع الطابعات جاهزة للطباعة",
             Color.FromArgb(240, 253, 244),
             Color.FromArgb(22, 101, 52),
             () => _tabs.SelectedTab = _tabPending);
-        _kpiPendingCard = pair1.card;
-        _lblKpiPendingValue = pair1.value;
-        _lblKpiPendingSub = pair1.sub;
+        _kpiPendingCard = pendingKpi.card;
+        _lblKpiPendingValue = pendingKpi.value;
+        _lblKpiPendingSub = pendingKpi.sub;
 
         // 2. Recent Jobs Card
-        var pair2 = CreateKpiCard(
+        var recentKpi = CreateKpiCard(
             "آخر عمليات الطباعة",
             "0 من 20 عملية",
             "لا توجد عمليات طباعة حديثة",
             Color.White,
             Color.FromArgb(15, 23, 42),
             () => _tabs.SelectedTab = _tabRecent);
-        _lblKpiRecentValue = pair2.value;
-        _lblKpiRecentSub = pair2.sub;
+        _lblKpiRecentValue = recentKpi.value;
+        _lblKpiRecentSub = recentKpi.sub;
 
         // 3. Printers Card
-        var pair3 = CreateKpiCard(
+        var printersKpi = CreateKpiCard(
             "الطابعات المتصلة",
             "0 طابعة",
             "جاري فحص الطابعات المتاحة...",
             Color.White,
             Color.FromArgb(15, 118, 110),
             () => _tabs.SelectedTab = _tabSystem);
-        _lblKpiPrintersValue = pair3.value;
-        _lblKpiPrintersSub = pair3.sub;
+        _lblKpiPrintersValue = printersKpi.value;
+        _lblKpiPrintersSub = printersKpi.sub;
 
         // 4. Autostart / Service Card
-        var pair4 = CreateKpiCard(
+        var serviceKpi = CreateKpiCard(
             "التشغيل مع الكمبيوتر",
             "قيد التحقق...",
             "يعمل بالخلفية فور تشغيل الجهاز",
             Color.White,
             Color.FromArgb(30, 64, 175),
             () => _tabs.SelectedTab = _tabSystem);
-        _lblKpiServiceValue = pair4.value;
-        _lblKpiServiceSub = pair4.sub;
+        _lblKpiServiceValue = serviceKpi.value;
+        _lblKpiServiceSub = serviceKpi.sub;
 
         row.Controls.Add(_kpiPendingCard, 0, 0);
-        row.Controls.Add(pair2.card, 1, 0);
-        row.Controls.Add(pair3.card, 2, 0);
-        row.Controls.Add(pair4.card, 3, 0);
+        row.Controls.Add(recentKpi.card, 1, 0);
+        row.Controls.Add(printersKpi.card, 2, 0);
+        row.Controls.Add(serviceKpi.card, 3, 0);
 
         return row;
     }
