@@ -167,7 +167,7 @@ if (!createdNew && !hasCustomUrls)
 
 EnsureAutoStartOnFirstRun();
 
-var inProcessHost = (Microsoft.AspNetCore.Builder.WebApplication?)null;
+WebApplication? inProcessHost = null;
 var hostGate = new SemaphoreSlim(1, 1);
 
 async Task StopServiceHost()
@@ -331,8 +331,8 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
     }
 
     var urlsIndex = Array.FindIndex(cliArgs, a => string.Equals(a, "--urls", StringComparison.OrdinalIgnoreCase));
-    var portValue = cliArgs.FirstOrDefault(a => a.StartsWith("--urls=", StringComparison.OrdinalIgnoreCase))?.Substring("--urls=".Length);
-    var targetUrl = portValue ?? (urlsIndex >= 0 && urlsIndex + 1 < cliArgs.Length ? cliArgs[urlsIndex + 1] : null) ?? "http://127.0.0.1:9156";
+    var urlsValue = cliArgs.FirstOrDefault(a => a.StartsWith("--urls=", StringComparison.OrdinalIgnoreCase))?.Substring("--urls=".Length);
+    var targetUrl = urlsValue ?? (urlsIndex >= 0 && urlsIndex + 1 < cliArgs.Length ? cliArgs[urlsIndex + 1] : null) ?? "http://127.0.0.1:9156";
 
     builder.WebHost.UseUrls(targetUrl);
 
@@ -538,7 +538,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
 
     app.MapGet("/api/bridge/pending-jobs", (LocalRoutingConfigStore store) =>
     {
-        var printers = WindowsSpoolerInspector.GetInstalledPrinters().Item2;
+        var printers = WindowsSpoolerInspector.GetInstalledPrinters().Printers;
         var spoolerPending = WindowsSpoolerInspector.GetPendingSpoolerJobs();
         var failed = store.GetFailedJobs();
         var problemPrinters = printers.Where(p => p.HasProblem).ToList();
@@ -625,7 +625,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
         {
             if (node is not JsonObject jobObj) continue;
 
-            var request2 = new SilentPrintJobRequest(
+            var printRequest = new SilentPrintJobRequest(
                 JobId: jobObj["jobId"]?.ToString() ?? $"job-{Guid.NewGuid():N}",
                 JobTitle: jobObj["jobTitle"]?.ToString() ?? "مستند DalvaRa",
                 PrinterName: jobObj["printerName"]?.ToString(),
@@ -637,7 +637,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
                 Html: jobObj["html"]?.ToString() ?? "",
                 Css: jobObj["css"]?.ToString() ?? "");
 
-            var outcome = await printService.PrintJobSilentlyAsync(request2, ct);
+            var outcome = await printService.PrintJobSilentlyAsync(printRequest, ct);
             outcomes.Add(outcome);
         }
 
