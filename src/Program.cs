@@ -78,7 +78,7 @@ if (isTrueWindowsService)
     var hostBuilder = Host.CreateDefaultBuilder(args)
         .UseWindowsService(options =>
         {
-            options.ServiceName = "DalvaRaBridgeService";
+            options.ServiceName = WindowsServiceManager.ServiceName;
         })
         .ConfigureServices(services =>
         {
@@ -326,7 +326,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
     {
         builder.Host.UseWindowsService(options =>
         {
-            options.ServiceName = "DalvaRaBridgeService";
+            options.ServiceName = WindowsServiceManager.ServiceName;
         });
     }
 
@@ -447,7 +447,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
     </table>
   </div>
   <div class='card'>
-    <h3 style='margin-top:0;'>📋 آخر عمليات الطباعة ({recentListJobs.Count} من {20})</h3>
+    <h3 style='margin-top:0;'>📋 آخر عمليات الطباعة ({recentListJobs.Count} من {LocalRoutingConfigStore.MaxRecentJobs})</h3>
     <table>
       <thead><tr><th>الوقت</th><th>المستند</th><th>الطابعة</th><th>المحاولات</th><th>النتيجة</th><th>إعادة الطباعة</th></tr></thead>
       <tbody>{jobsHtml}</tbody>
@@ -491,7 +491,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
             installedPrintersCount = printers.Count,
             configFilePath = store.ConfigFilePath,
             pdfSpoolFolder = store.PdfSpoolFolder,
-            maxRecentJobs = 20,
+            maxRecentJobs = LocalRoutingConfigStore.MaxRecentJobs,
             recentJobsCount = store.GetRecentJobs().Count,
             failedJobsCount = failedCount,
             isRunningAsWindowsService = svcSnapshot.IsRunningAsWindowsService,
@@ -671,7 +671,7 @@ static WebApplication BuildBridgeApplication(string[] cliArgs, bool asWindowsSer
         return Results.Ok(new
         {
             status = "success",
-            maxRecentJobs = 20,
+            maxRecentJobs = LocalRoutingConfigStore.MaxRecentJobs,
             count = jobs.Count,
             jobs
         });

@@ -23,7 +23,7 @@ public sealed record LoggedBridgePrintJob(
 /// </summary>
 public sealed class LocalRoutingConfigStore
 {
-    private const int MaxRecentJobs = 20;
+    public const int MaxRecentJobs = 20;
 
     /// <summary>
     /// Each log entry keeps the request it printed, so retry-job can print it again; only Job is

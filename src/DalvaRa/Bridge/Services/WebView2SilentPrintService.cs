@@ -227,7 +227,7 @@ public sealed class WebView2SilentPrintService : IDisposable
 
                 // Succeeded counts as success even when the printer is offline, because the job is
                 // still queued in the spooler.
-                SilentPrintJobOutcome result = status switch
+                return status switch
                 {
                     CoreWebView2PrintStatus.Succeeded => new SilentPrintJobOutcome(
                         job.JobId, job.JobTitle, targetPrinter.Name, true,
@@ -239,8 +239,6 @@ public sealed class WebView2SilentPrintService : IDisposable
                     _ => new SilentPrintJobOutcome(
                         job.JobId, job.JobTitle, targetPrinter.Name, false, status.ToString(), null, "تعذّر إرسال المستند إلى الطابعة. تأكد من توصيل الطابعة وتشغيلها.")
                 };
-
-                return result;
             });
 
             _store.RecordOrUpdateJob(job, outcome);
